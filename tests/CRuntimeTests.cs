@@ -108,8 +108,7 @@ public class CRuntimeTests
         new ZLibStream(data, CompressionMode.Decompress).CopyTo(raw);
         var rows = raw.ToArray();
         Assert.Equal((width + 1) * height, rows.Length);
-        var pixels = Enumerable.Range(0, height).SelectMany(row => rows.Skip(row * (width + 1)).Take(width + 1))
-            .Where((_, index) => index % (width + 1) != 0).ToArray();
+        var pixels = rows.Where((_, index) => index % (width + 1) != 0).ToArray();
         return (width, height, palette, pixels);
     }
 }

@@ -1,6 +1,4 @@
 using System.Linq;
-using RuntimeCore;
-using RuntimeCore.Graphics;
 using Xunit;
 
 namespace RuntimeCore.Graphics.Tests;
