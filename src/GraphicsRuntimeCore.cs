@@ -176,6 +176,7 @@ static int rb_graphics_mode(int width, int height) {
     if (rb_graphics_texture) SDL_DestroyTexture(rb_graphics_texture);
     if (rb_graphics_renderer) SDL_DestroyRenderer(rb_graphics_renderer);
     if (rb_graphics_window) SDL_DestroyWindow(rb_graphics_window);
+    rb_graphics_texture = NULL; rb_graphics_renderer = NULL; rb_graphics_window = NULL; rb_graphics_open = 0;
     free(rb_graphics_pixels); rb_graphics_pixels = NULL;
     free(rb_graphics_frame); rb_graphics_frame = NULL;
     rb_graphics_window = SDL_CreateWindow("GalvazaCompiler Program", SDL_WINDOWPOS_CENTERED, SDL_WINDOWPOS_CENTERED, width, height, SDL_WINDOW_SHOWN);

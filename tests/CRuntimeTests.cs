@@ -16,6 +16,7 @@ namespace RuntimeCore.Graphics.Tests;
 public class CRuntimeTests
 {
     private const string Main = """
+        #include <sys/resource.h>
         int main(void) {
             SDL_Surface *image = SDL_CreateRGBSurfaceWithFormat(0, 2, 2, 24, SDL_PIXELFORMAT_RGB24);
             uint8_t colors[2][6] = { {255,0,0, 0,0,250}, {255,255,255, 100,100,100} };
@@ -39,6 +40,11 @@ public class CRuntimeTests
             SDL_Event quit = { .type = SDL_QUIT };
             SDL_PushEvent(&quit);
             rb_graphics_wait();
+            printf("%d ", rb_graphics_mode(16, 12));
+            struct rlimit limit = { 256u << 20, 256u << 20 };
+            setrlimit(RLIMIT_AS, &limit);
+            printf("%d ", rb_graphics_mode(8192, 8192));
+            rb_graphics_present();
             rb_graphics_close();
             printf("%d", rb_graphics_save_png("closed.png"));
             return 0;
@@ -53,7 +59,7 @@ public class CRuntimeTests
             new GraphicsRuntimeCore().GetSourceTemplate(new RuntimeCoreContext(320, 200)) + "\n" + Main);
         Run(directory, "sh", "-c \"cc program.c -o program $(sdl2-config --cflags --libs)\"");
 
-        Assert.Equal("0 0 1 320 200 1 16 12 4 3 1 0 0 1 0", Run(directory, Path.Combine(directory, "program"), ""));
+        Assert.Equal("0 0 1 320 200 1 16 12 4 3 1 0 0 1 1 0 0", Run(directory, Path.Combine(directory, "program"), ""));
         var (width, height, palette, pixels) = ReadPng(Path.Combine(directory, "out.png"));
         Assert.Equal((16, 12), (width, height));
         Assert.Equal([1, 2, 3], palette[600..603]);
