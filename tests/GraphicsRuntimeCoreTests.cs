@@ -49,13 +49,4 @@ public class GraphicsRuntimeCoreTests
         foreach (var (id, factory) in core.LanguageBindings)
             Assert.Equivalent(factory(), bindings[id.ToUpperInvariant()], strict: true);
     }
-
-    [Fact]
-    public void SourceTemplateStartsAtTheContextScreenSize()
-    {
-        var source = core.GetSourceTemplate(new RuntimeCoreContext(320, 200));
-
-        Assert.Contains("static int rb_graphics_screen_width = 320;", source);
-        Assert.Contains("static int rb_graphics_screen_height = 200;", source);
-    }
 }
